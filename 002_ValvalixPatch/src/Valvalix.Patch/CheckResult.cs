@@ -1,0 +1,12 @@
+namespace Valvalix.Patch;
+
+public sealed record CheckResult(
+    GameState State,
+    ReleaseInfo? Latest,
+    ReleaseInfo? Installed,
+    string? InstalledVersion,
+    long DownloadBytes,
+    long DiskBytesNeeded,
+    long DiskBytesFree,
+    bool LauncherUpdateAvailable,
+    string? Problem);
