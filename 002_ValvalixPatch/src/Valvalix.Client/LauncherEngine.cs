@@ -183,14 +183,14 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
 
         // RepairStaging off: this is a read, not the update — nothing written, nothing to undo.
         var plan = UpdatePlanner.Build(latest, installed, GameDir, StagingFilesDir, new StagingCache(Path.Combine(Layout.StagingDir, "chunks")),
-            repairStaging: false, repair: false, progress: null, ct: ct);
+            scan: false, repair: false, meter: null, ct: ct);
         if (sameVersion && plan.NothingToDo)
             return new CheckResult(GameState.UpToDate, latest.ToReleaseInfo(), installedInfo, installedVersion, 0, 0, free, launcherUpdate, null);
 
         var geometry = Space(plan);
         if (log)
             Logger.Info($"check: {(sameVersion ? installedVersion + " has files to fetch again" : launchable ? "update " + installedVersion + " -> " + latest.Version : "install " + latest.Version)}, {plan.DownloadBytes:N0} bytes to download, {geometry.required:N0} bytes of disk needed ({geometry.freeBytes:N0} free on {geometry.volume})");
-        return new CheckResult(launchable ? GameState.UpdateNeeded : GameState.NotInstalled,
+        return new CheckResult(launchable ? GameState.UpdateAvailable : GameState.NotInstalled,
             latest.ToReleaseInfo(), installedInfo, installedVersion,
             plan.DownloadBytes, geometry.required, geometry.freeBytes, launcherUpdate, null);
     }
@@ -227,7 +227,7 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
                 try
                 {
                     plan = await Task.Run(() => UpdatePlanner.Build(target, installed, GameDir, updater.StagingFilesDir, updater.Cache,
-                        repairStaging: true, repair, scan, ct), ct).ConfigureAwait(false);
+                        scan: true, repair, scan, ct), ct).ConfigureAwait(false);
                 }
                 finally { if (scan is not null) await scan.DisposeAsync(); }
             }

@@ -133,3 +133,43 @@ public sealed record BrandInfo(
     private static bool IsHexRgb(string? s) =>
         s is { Length: 7 } && s[0] == '#' && s.AsSpan(1).IndexOfAnyExcept("0123456789abcdefABCDEF") < 0;
 }
+
+public static class Brand
+{
+    public static BrandInfo LoadDefault() =>
+        LoadFromAssembly(typeof(Brand).Assembly, "brand/default.json");
+
+    public static BrandInfo LoadFromAssembly(System.Reflection.Assembly asm, string resourceName)
+    {
+        using var s = asm.GetManifestResourceStream(resourceName)
+            ?? throw new InvalidDataException($"Missing embedded brand resource '{resourceName}' in {asm.GetName().Name}.");
+        using var ms = new MemoryStream();
+        s.CopyTo(ms);
+        return BrandInfo.Parse(ms.ToArray());
+    }
+
+    public static BrandInfo Current { get; set; } = LoadDefault();
+}
+
+/// <summary>Where the game and the launcher live on each system, and the names the desktop knows them by.</summary>
+public sealed record BrandInstall(
+    string WindowsDir,
+    string LinuxDir,
+    string WindowsLauncherExe,
+    string LinuxLauncherFile,
+    string LinuxDesktopId,
+    string WmClass,
+    string WindowsShortcut);
+
+/// <summary>The game server the launcher shows the status of.</summary>
+public sealed record BrandServer(string Name, string Host, int Port, string ConnectionKey);
+
+/// <summary>The brand's own words for a few places in the window.</summary>
+public sealed record BrandCopy(string MotionFull, string Farewell, string? Needs = null);
+
+/// <summary>One backdrop picture, with the place it shows and how bright its sky is.</summary>
+public sealed record BrandSlide(string File, string Place, string Line, double Sun);
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(BrandInfo))]
+public sealed partial class BrandJsonContext : JsonSerializerContext;

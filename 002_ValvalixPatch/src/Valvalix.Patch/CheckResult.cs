@@ -8,5 +8,5 @@ public sealed record CheckResult(
     long DownloadBytes,
     long DiskBytesNeeded,
     long DiskBytesFree,
-    bool LauncherUpdateAvailable,
-    string? Problem);
+    bool LauncherUpdateAvailable = false,
+    string? Problem = null);

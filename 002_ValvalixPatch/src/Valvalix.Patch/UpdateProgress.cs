@@ -4,10 +4,10 @@ namespace Valvalix.Patch;
 
 public sealed record UpdateProgress(
     UpdatePhase Phase,
-    long BytesDone,
-    long BytesTotal,
-    double BytesPerSecond,
-    TimeSpan? Remaining,
-    int FilesDone,
-    int FilesTotal,
-    string CurrentFile);
+    long BytesDone = 0,
+    long BytesTotal = 0,
+    double BytesPerSecond = 0,
+    TimeSpan? Remaining = null,
+    int FilesDone = 0,
+    int FilesTotal = 0,
+    string? CurrentFile = null);

@@ -216,7 +216,7 @@ internal sealed class Updater
         {
             GameDir = plan.GameDir,
             Manifest = plan.Target,
-            Moves = plan.Files.Where(f => f.Status != FileStatus.Unchanged).Select(f => f.File.Path).ToList(),
+            Moves = plan.Files.Where(f => f.Status != FileStatus.Current).Select(f => f.File.Path).ToList(),
             Deletes = plan.Deletes,
         };
 

@@ -1,0 +1,115 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Valvalix.Patch;
+using Valvalix.Stubs;
+
+namespace Valvalix.Tests;
+
+/// <summary>
+/// A release store published by the stand-in's own code into a temp folder and served on loopback, a launcher's folders
+/// beside it, and an engine on both. Every request the engine makes is counted.
+/// </summary>
+sealed class Rig : IDisposable
+{
+    public const string ServerKey = "test-key";
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        // No test touches the real home: every layout a test doesn't name lands here.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("valvalix-home-").FullName);
+        Brand.Current = BrandInfo.Parse("""
+            { "schema": 1, "slug": "valvalix", "name": "Valvalix", "tagline": "Claim the valley.", "homePage": "https://valley-game.example/",
+              "storeUrls": ["https://valley-game.example/"], "catalogUrls": ["https://valley-game.example/catalog.json"],
+              "install": { "windowsDir": "Valvalix", "linuxDir": "valvalix", "windowsLauncherExe": "SelroNor.exe", "linuxLauncherFile": "selronor",
+                           "linuxDesktopId": "valvalix", "wmClass": "SelroNor", "windowsShortcut": "Valvalix" },
+              "server": { "name": "Valley server", "host": "127.0.0.1", "port": 9050, "connectionKey": "test-key" },
+              "pitch": ["Claim the valley."], "copy": { "motionFull": "Embers drift.", "farewell": "Farewell." },
+              "palette": {}, "motif": "none", "slides": [ { "file": "a.png", "place": "Valley", "line": "Home.", "sun": 0.5 } ] }
+            """u8);
+    }
+
+    public readonly string Root = Directory.CreateTempSubdirectory("valvalix-test-").FullName;
+    public readonly StoreServer Server;
+    public readonly ConcurrentQueue<string> Requests = new();
+    public readonly ConcurrentQueue<ProcessStartInfo> Started = new();
+    public long Free = long.MaxValue / 4;
+
+    public Rig() => Server = new StoreServer(Store);
+
+    public string Store => Path.Combine(Root, "store");
+    public InstallLayout Layout => new(Path.Combine(Root, "home"), "selronor");
+    public string GameDir => Layout.DefaultGameDir;
+    public int ChunkRequests => Requests.Count(p => p.Contains("/chunks/"));
+
+    /// <summary>A folder of game files: a start script and whatever else is given.</summary>
+    public string Folder(string name, params (string Path, byte[] Bytes)[] files)
+    {
+        var dir = Path.Combine(Root, "src", name);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "valvalix.sh"), "#!/bin/sh\necho \"$@\" > \"$0.args\"\nsleep 1\n");
+        File.SetUnixFileMode(Path.Combine(dir, "valvalix.sh"), (UnixFileMode)0b111_101_101);
+        foreach (var (path, bytes) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, path))!);
+            File.WriteAllBytes(Path.Combine(dir, path), bytes);
+        }
+        return dir;
+    }
+
+    public Manifest Publish(string version, string folder, Product product = Product.Game, string channel = "live") =>
+        StorePublisher.PublishRelease(Store, folder, new ReleaseSpec(product, Platform.Linux, channel, version,
+            product == Product.Game ? "valvalix.sh" : null, ["--fullscreen"], new ServerEndpoint("127.0.0.1", 9050),
+            new ReleaseNote(version, DateTimeOffset.UtcNow, "Release " + version, ["A change."])));
+
+    public LauncherEngine Engine(Action<string>? hook = null, int parallelism = 4, string? launcherExe = null, IReadOnlyList<string>? baseUrls = null,
+        DesktopPaths? desktop = null) => new(new EngineOptions
+    {
+        Platform = Platform.Linux,
+        Layout = Layout,
+        Desktop = desktop,
+        LauncherVersion = "1.0.0",
+        Disk = new FakeDisk(this),
+        LauncherExe = launcherExe,
+        StartProcess = info =>
+        {
+            Started.Enqueue(info);
+            return Process.Start("true");
+        },
+        BaseUrls = baseUrls ?? [Server.Url],
+        CatalogUrls = [Server.Url + "catalog.json"],
+        HttpHandler = new Counting(this),
+        RetryDelay = TimeSpan.FromMilliseconds(10),
+        Parallelism = parallelism,
+        Hook = hook,
+    });
+
+    public static byte[] Random(int size, int seed)
+    {
+        var bytes = new byte[size];
+        new Random(seed).NextBytes(bytes);
+        return bytes;
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        FileOps.TryDeleteDirectory(Root);
+    }
+
+    sealed class Counting(Rig rig) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            rig.Requests.Enqueue(request.RequestUri!.AbsolutePath);
+            return base.SendAsync(request, ct);
+        }
+    }
+
+    sealed class FakeDisk(Rig rig) : IDiskSpace
+    {
+        public long FreeBytes(string path) => rig.Free;
+        public string VolumeRoot(string path) => "/";
+    }
+}
