@@ -12,11 +12,6 @@ namespace SelroNor.Views
 {
     public partial class MainWindow : Window, IUiHost
     {
-        public MainWindow()
-        {
-            InitializeComponent();
-        }
-
         private static Control BuildNoteTemplate()
         {
             var root = new Panel();

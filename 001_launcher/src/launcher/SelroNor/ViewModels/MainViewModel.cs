@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using SelroNor.Anim;
 using SelroNor.Controls;
+using SelroNor.Views;
 using Valvalix.Patch;
 
 namespace SelroNor.ViewModels;
@@ -519,7 +520,7 @@ public sealed class MainViewModel : Observable
         _checkedAt = DateTime.UtcNow;
         // The new launcher comes before the game: there's no point updating the game
         // with the launcher about to be replaced.
-        if (r.LauncherUpdateAvailable && r.State != GameState.ServerUnreachable) { await UpdateLauncherAsync(); return; }
+        if (r.LauncherUpdateAvailable && r.State != GameState.Offline) { await UpdateLauncherAsync(); return; }
         StartPinging();
         StartUpdateWatch();
         if (!_otherGamesLoaded) _ = LoadOtherGamesAsync();
@@ -619,7 +620,7 @@ public sealed class MainViewModel : Observable
             _engine.Log($"check: newer than what was shown: {r.State}, latest {r.Latest?.Version ?? "-"}"
                 + (r.LauncherUpdateAvailable ? ", a launcher update" : ""));
             Apply(r);
-            if (r.LauncherUpdateAvailable && r.State != GameState.ServerUnreachable) await UpdateLauncherAsync();
+            if (r.LauncherUpdateAvailable && r.State != GameState.Offline) await UpdateLauncherAsync();
         }
         catch (Exception ex) { _engine.Log("the quiet check failed", ex); }
         finally { _quietChecking = false; }
@@ -647,7 +648,7 @@ public sealed class MainViewModel : Observable
         {
             _checkedAt = DateTime.UtcNow;
             Apply(r);
-            if (r.LauncherUpdateAvailable && r.State != GameState.ServerUnreachable)
+            if (r.LauncherUpdateAvailable && r.State != GameState.Offline)
             {
                 await UpdateLauncherAsync();
                 return;
@@ -678,7 +679,7 @@ public sealed class MainViewModel : Observable
             GameState.NotInstalled => DiskShort(r) ? LauncherView.DiskFull : LauncherView.NotInstalled,
             GameState.UpdateAvailable => DiskShort(r) ? LauncherView.DiskFull : LauncherView.UpdateAvailable,
             GameState.UpToDate => LauncherView.UpToDate,
-            GameState.ServerUnreachable => r.InstalledVersion != null ? LauncherView.Offline : LauncherView.OfflineNotInstalled,
+            GameState.Offline => r.InstalledVersion != null ? LauncherView.Offline : LauncherView.OfflineNotInstalled,
             _ => LauncherView.Error,
         };
         if (View == LauncherView.Error)
@@ -796,8 +797,8 @@ public sealed class MainViewModel : Observable
             : "";
         NotesEmptyText = r.State switch
         {
-            GameState.ServerUnreachable => "The notes come with the release: they show here once the launcher reaches the " + Brand.Current.Name + " servers.",
-            GameState.Malformed => "No notes: the release couldn't be read.",
+            GameState.Offline => "The notes come with the release: they show here once the launcher reaches the " + Brand.Current.Name + " servers.",
+            GameState.Broken => "No notes: the release couldn't be read.",
             _ => "This release has no notes.",
         };
     }
@@ -1322,9 +1323,9 @@ public sealed class MainViewModel : Observable
         }
 
         var fetching = p.Phase == UpdatePhase.Downloading && !_repair
-            || (_repair && p.Phase == UpdatePhase.Planning)
-            || (_moving && p.Phase == UpdatePhase.Staging);
-        var checking = !fetching && (p.Phase == UpdatePhase.Preparing || (p.Phase == UpdatePhase.Planning && !_repair)
+            || (_repair && p.Phase == UpdatePhase.Scanning)
+            || (_moving && p.Phase == UpdatePhase.Applying);
+        var checking = !fetching && (p.Phase == UpdatePhase.Preparing || (p.Phase == UpdatePhase.Scanning && !_repair)
             || (_moving && p.Phase != UpdatePhase.Done));
         var unknown = p.BytesTotal <= 0 && p.FilesTotal <= 0;
 
@@ -1362,14 +1363,14 @@ public sealed class MainViewModel : Observable
         }
 
         var verb = _moving ? "MOVING" : _repair ? "REPAIRING" : installed == null ? "INSTALLING" : "UPDATING";
-        var canStop = p.Phase != UpdatePhase.Staging && !_moving;
+        var canStop = p.Phase != UpdatePhase.Applying && !_moving;
         var phaseWord = p.Phase switch
         {
             UpdatePhase.Preparing => _moving ? "Getting ready to move" : "Getting the release ready",
-            UpdatePhase.Planning => _repair ? "Reading every installed file" : "Checking what's on disk",
+            UpdatePhase.Scanning => _repair ? "Reading every installed file" : "Checking what's on disk",
             UpdatePhase.Downloading => "Fetching the files that differ",
             UpdatePhase.Verifying => "Checking every file",
-            UpdatePhase.Staging => _moving ? "Moving the files" : "Putting files in place",
+            UpdatePhase.Applying => _moving ? "Moving the files" : "Putting files in place",
             _ => title,
         };
         Go(fetching ? verb + " " + PercentText : verb,

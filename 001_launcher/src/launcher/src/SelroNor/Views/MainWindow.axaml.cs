@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Chrome = Avalonia.Controls.Chrome;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -12,7 +13,6 @@ using Avalonia.Threading;
 using SelroNor.Anim;
 using SelroNor.Controls;
 using SelroNor.Demo;
-using SelroNor.Engine;
 using SelroNor.Theme;
 using SelroNor.ViewModels;
 
@@ -48,6 +48,7 @@ public partial class MainWindow : Window, IUiHost
         PageHost.Children.Add(_settings);
 
         NotesView.KeepWithNext = static o => o is NoteRow r && r.KeepWithNext;
+        NotesView.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<NoteRow>((_, _) => BuildNoteTemplate());
 
         // Prompts rest over whichever page is up.
         Dialogs.Behind = () => _settingsShown ? _settings : (Control)MainPage;

@@ -76,18 +76,18 @@ public sealed class DemoEngine : ILauncherEngine
                     $"Can't reach the {Brand.Current.Name} servers."),
 
             DemoState.DiskFull =>
-                new(GameState.NeedsInstall, Latest, null, null,
+                new(GameState.NotInstalled, Latest, null, null,
                     FullDownload, 2_753_772_160L, 1_181_116_006L),
 
             DemoState.LauncherUpdate or DemoState.LauncherUpdateFailed =>
                 new(GameState.UpToDate, Latest, Installed, _installed,
-                    0, 0, 44_023_414_784L, LauncherUpdate: true),
+                    0, 0, 44_023_414_784L, LauncherUpdateAvailable: true),
 
             _ => _installed is null
-                ? new(GameState.NeedsInstall, Latest, null, null,
+                ? new(GameState.NotInstalled, Latest, null, null,
                       FullDownload, 2_753_772_160L, 44_023_414_784L)
                 : _installed != "0.3"
-                ? new(GameState.Update, Latest, Installed, _installed,
+                ? new(GameState.UpdateAvailable, Latest, Installed, _installed,
                       UpdateDownload, 440_401_920L, 44_023_414_784L)
                 : new(GameState.UpToDate, Latest, Installed, _installed,
                       0, 0, 44_023_414_784L),
@@ -128,7 +128,7 @@ public sealed class DemoEngine : ILauncherEngine
 
         await Phase(UpdatePhase.Preparing, 0.5, 0, 0, 0, progress, ct);
         if (!install)
-            await Phase(UpdatePhase.Checking, repair ? 3.0 : 1.1, FullInstall, FullFiles, 0, progress, ct);
+            await Phase(UpdatePhase.Scanning, repair ? 3.0 : 1.1, FullInstall, FullFiles, 0, progress, ct);
 
         if (repair) { total = 9_437_184; files = 2; }
 
@@ -149,10 +149,10 @@ public sealed class DemoEngine : ILauncherEngine
         }
 
         await Phase(UpdatePhase.Applying, 1.0, repair ? 9_437_184 : total, files, 0, progress, ct);
-        await Phase(UpdatePhase.Finishing, 0.7, 0, files, 0, progress, ct);
+        await Phase(UpdatePhase.Applying, 0.7, 0, files, 0, progress, ct);
         _installed = "0.3";
         _staged = 0;
-        progress.Report(new UpdateProgress(UpdatePhase.Complete, total, total, 0, TimeSpan.Zero, files, files));
+        progress.Report(new UpdateProgress(UpdatePhase.Done, total, total, 0, TimeSpan.Zero, files, files));
     }
 
     private static async Task Phase(UpdatePhase phase, double seconds, long bytes, int files, double rate,
@@ -230,7 +230,7 @@ public sealed class DemoEngine : ILauncherEngine
 
     public async Task MoveGameAsync(string newDir, IProgress<UpdateProgress> progress, CancellationToken ct = default)
     {
-        await Phase(UpdatePhase.Finishing, 2.5, _installed is null ? 0 : FullInstall,
+        await Phase(UpdatePhase.Applying, 2.5, _installed is null ? 0 : FullInstall,
             _installed is null ? 0 : FullFiles, 0, progress, ct);
         Settings.GameDir = Path.Combine(newDir,
             OperatingSystem.IsWindows() ? Brand.Current.Install.WindowsDir : Brand.Current.Install.LinuxDir);

@@ -1,0 +1,6 @@
+namespace SelroNor.Shots;
+
+public static class ShotMode
+{
+    public static int Run(LaunchOptions options) => 2;
+}
