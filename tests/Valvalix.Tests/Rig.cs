@@ -12,22 +12,15 @@ namespace Valvalix.Tests;
 /// </summary>
 sealed class Rig : IDisposable
 {
-    public const string ServerKey = "test-key";
+    public static string ServerKey => Brand.Current.Server!.ConnectionKey;
 
     [ModuleInitializer]
     internal static void Init()
     {
         // No test touches the real home: every layout a test doesn't name lands here.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("valvalix-home-").FullName);
-        Brand.Current = BrandInfo.Parse("""
-            { "schema": 1, "slug": "valvalix", "name": "Valvalix", "tagline": "Claim the valley.", "homePage": "https://valley-game.example/",
-              "storeUrls": ["https://valley-game.example/"], "catalogUrls": ["https://valley-game.example/catalog.json"],
-              "install": { "windowsDir": "Valvalix", "linuxDir": "valvalix", "windowsLauncherExe": "SelroNor.exe", "linuxLauncherFile": "selronor",
-                           "linuxDesktopId": "valvalix", "wmClass": "SelroNor", "windowsShortcut": "Valvalix" },
-              "server": { "name": "Valley server", "host": "127.0.0.1", "port": 9050, "connectionKey": "test-key" },
-              "pitch": ["Claim the valley."], "copy": { "motionFull": "Embers drift.", "farewell": "Farewell." },
-              "palette": {}, "motif": "none", "slides": [ { "file": "a.png", "place": "Valley", "line": "Home.", "sun": 0.5 } ] }
-            """u8);
+        // The launcher's own brand, as SelroNor embeds it.
+        Brand.Current = Brand.LoadFromAssembly(typeof(SelroNor.App).Assembly, "brand/brand.json");
     }
 
     public readonly string Root = Directory.CreateTempSubdirectory("valvalix-test-").FullName;

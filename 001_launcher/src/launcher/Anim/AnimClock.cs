@@ -77,7 +77,7 @@ public static class AnimClock
     private static void Run()
     {
         if (IsVirtual) return;
-        _timer ??= new DispatcherTimer(Frame, DispatcherPriority.Render, (_, _) => OnFrame());
+        _timer ??= new DispatcherTimer(Frame, DispatcherPriority.Normal, (_, _) => OnFrame());
         if (!_timer.IsEnabled) _timer.Start();
     }
 

@@ -48,6 +48,7 @@ public sealed class DialogHost : Panel
         card.HorizontalAlignment = HorizontalAlignment.Center;
         card.VerticalAlignment = VerticalAlignment.Center;
         card.Opacity = 0;
+        card.IsHitTestVisible = true; // a card shown again was left untouchable by its last Close
         card.RenderTransformOrigin = RelativePoint.Center;
         card.RenderTransform = new ScaleTransform(0.98, 0.98);
         KeyboardNavigation.SetTabNavigation(card, KeyboardNavigationMode.Cycle);

@@ -60,8 +60,12 @@ public partial class MainWindow : Window, IUiHost
 
         // Rescale the stage isotropically so the window can be any size but
         // keeps the kit's aspect; the backdrop and embers scale with it.
-        TopLevel.ClientSizeProperty.Changed.AddClassHandler<MainWindow>((w, _) => w.Rescale());
-        WindowStateProperty.Changed.AddClassHandler<MainWindow>((w, _) => w.OnWindowState());
+        // This window's own changes: a class handler added here would pile up with every window made.
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TopLevel.ClientSizeProperty) Rescale();
+            else if (e.Property == WindowStateProperty) OnWindowState();
+        };
 
         // Increase animation clock rate while the window is focused so
         // time-based visuals (ember drift/fade, backdrop shading, button
