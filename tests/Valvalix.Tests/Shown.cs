@@ -23,9 +23,11 @@ sealed class Shown
     public readonly MainWindow Window;
     public bool Closed;
 
-    public Shown(DemoState? state, string? error = null)
+    public Shown(DemoState? state, string? error = null) : this(new LaunchOptions { Demo = true, DemoState = state, Error = error }) { }
+
+    public Shown(LaunchOptions options)
     {
-        Window = App.Start(new LaunchOptions { Demo = true, DemoState = state, Error = error });
+        Window = App.Start(options);
         Window.Closed += (_, _) => Closed = true;
         Window.Show();
     }

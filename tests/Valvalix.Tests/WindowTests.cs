@@ -293,3 +293,44 @@ public sealed class WindowTests
         Assert.Equal("new since v0.2", after.Vm.NotesAside);
     }
 }
+
+/// <summary>The live launcher: the window on the real engine, and the shot mode, as a user starts them.</summary>
+public sealed class LiveTests
+{
+    [AvaloniaFact]
+    public async Task TheLiveWindowChecksTheServedStoreOffersInstallAndInstalls()
+    {
+        using var rig = new Rig();
+        rig.Publish("1.0.0", rig.Folder("v1"));
+        Environment.SetEnvironmentVariable(ReleaseConfig.CdnVariable, rig.Server.Url);
+        try
+        {
+            var live = new Shown(new SelroNor.LaunchOptions());
+            await live.Until(() => live.Vm.View == LauncherView.NotInstalled);
+            Assert.IsType<LauncherEngine>(live.Vm.Engine);
+            Assert.Equal("INSTALL", live.Vm.GoLabel);
+
+            live.Vm.GoCommand.Execute(null);
+
+            await live.Until(() => live.Vm.View == LauncherView.UpToDate, 15);
+            Assert.Equal("v1.0.0 installed", live.Vm.GameVersionText);
+            Assert.True(File.Exists(Path.Combine(live.Vm.GameDir, "valvalix.sh")));
+        }
+        finally { Environment.SetEnvironmentVariable(ReleaseConfig.CdnVariable, null); }
+    }
+
+    [Fact]
+    public async Task AShotIsWrittenAtTheRequestedSize()
+    {
+        var png = Path.Combine(Directory.CreateTempSubdirectory("valvalix-shot-").FullName, "shot.png");
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardError = true };
+        foreach (var a in new[] { typeof(SelroNor.App).Assembly.Location, "--shot=" + png, "--size=640x360", "--demo-state=DiskFull", "--shot-at=0.5" })
+            info.ArgumentList.Add(a);
+        using var shot = System.Diagnostics.Process.Start(info)!;
+        await shot.WaitForExitAsync(TestContext.Current.CancellationToken);
+
+        Assert.Equal(0, shot.ExitCode);
+        var header = File.ReadAllBytes(png)[16..24];
+        Assert.Equal((640, 360), (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header), System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(4))));
+    }
+}

@@ -1,3 +1,4 @@
+using System;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
@@ -55,7 +56,10 @@ public partial class App : Application
             await vm.StartAsync();
             if (options.DemoState is { } state and not DemoState.Live) DemoScript.Apply(state, vm, window);
         };
-        LauncherBoot.FrontRequested += () => Dispatcher.UIThread.Post(window.BringToFront);
+        // Another start of this launcher asks this window to the front, while it is open.
+        Action front = () => Dispatcher.UIThread.Post(window.BringToFront);
+        LauncherBoot.FrontRequested += front;
+        window.Closed += (_, _) => LauncherBoot.FrontRequested -= front;
         return window;
     }
 }
