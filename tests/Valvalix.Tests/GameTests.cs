@@ -15,7 +15,7 @@ public sealed class GameTests
         using var rig = new Rig();
         rig.Publish("1.0.0", rig.Folder("v1"));
         using (var installer = rig.Engine()) await installer.UpdateAsync(false, null!, Ct);
-        using var engine = new LauncherEngine(new EngineOptions { Layout = rig.Layout, Disk = new FixedDisk(), BaseUrls = [rig.Server.Url] });
+        using var engine = rig.Engine(start: Process.Start);
         engine.Settings.LaunchArgs = "--name \"Two Words\"";
 
         var game = engine.Launch();
@@ -92,11 +92,5 @@ public sealed class GameTests
 
         Assert.Equal([("xdg-open", rig.GameDir), ("xdg-open", rig.Layout.LogsDir)], rig.Started.Select(s => (s.FileName, s.ArgumentList.Single())));
         Assert.Throws<ArgumentException>(() => engine.OpenFolder("/etc"));
-    }
-
-    sealed class FixedDisk : IDiskSpace
-    {
-        public long FreeBytes(string path) => long.MaxValue / 4;
-        public string VolumeRoot(string path) => "/";
     }
 }

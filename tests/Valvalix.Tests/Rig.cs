@@ -57,7 +57,7 @@ sealed class Rig : IDisposable
             new ReleaseNote(version, DateTimeOffset.UtcNow, "Release " + version, ["A change."])));
 
     public LauncherEngine Engine(Action<string>? hook = null, int parallelism = 4, string? launcherExe = null, IReadOnlyList<string>? baseUrls = null,
-        DesktopPaths? desktop = null) => new(new EngineOptions
+        DesktopPaths? desktop = null, Func<ProcessStartInfo, Process?>? start = null) => new(new EngineOptions
     {
         Platform = Platform.Linux,
         Layout = Layout,
@@ -65,11 +65,11 @@ sealed class Rig : IDisposable
         LauncherVersion = "1.0.0",
         Disk = new FakeDisk(this),
         LauncherExe = launcherExe,
-        StartProcess = info =>
+        StartProcess = start ?? (info =>
         {
             Started.Enqueue(info);
             return Process.Start("true");
-        },
+        }),
         BaseUrls = baseUrls ?? [Server.Url],
         CatalogUrls = [Server.Url + "catalog.json"],
         HttpHandler = new Counting(this),

@@ -22,7 +22,7 @@ public sealed class CatalogClient(ReleaseClient client, IReadOnlyList<string> ur
                 body = await client.GetAsync(url, ct).ConfigureAwait(false);
                 sig = await client.GetAsync(new Uri(url + ".sig"), ct).ConfigureAwait(false);
             }
-            catch (Exception e) when (e is HttpRequestException or IOException || e is TaskCanceledException && !ct.IsCancellationRequested)
+            catch (Exception e) when (ReleaseClient.IsNetwork(e, ct))
             {
                 log.Warn($"catalog: {url} unreachable: {e.Message}");
                 continue;
@@ -62,7 +62,7 @@ public sealed class CatalogClient(ReleaseClient client, IReadOnlyList<string> ur
             await File.WriteAllBytesAsync(file, bytes, ct).ConfigureAwait(false);
             return file;
         }
-        catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException || e is TaskCanceledException && !ct.IsCancellationRequested)
+        catch (Exception e) when (ReleaseClient.IsNetwork(e, ct) || e is UnauthorizedAccessException)
         {
             log.Warn($"catalog: the card of {game.Slug} couldn't be had: {e.Message}");
             return null;

@@ -9,10 +9,7 @@ public sealed record DesktopPaths(string? Applications = null, string? StartMenu
     {
         if (platform == Platform.Windows)
             return new(null, Environment.GetFolderPath(Environment.SpecialFolder.Programs), Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
-        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        if (string.IsNullOrEmpty(data) || !Path.IsPathRooted(data))
-            data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
-        return new(Path.Combine(data, "applications"));
+        return new(Path.Combine(InstallLayout.DataHome(), "applications"));
     }
 }
 

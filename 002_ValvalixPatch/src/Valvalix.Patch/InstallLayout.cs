@@ -24,10 +24,16 @@ public sealed record InstallLayout(string Root, string LauncherFile)
     {
         if (platform == Platform.Windows)
             return new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), install.WindowsDir), install.WindowsLauncherExe);
+        return new(Path.Combine(DataHome(), install.LinuxDir), install.LinuxLauncherFile);
+    }
+
+    /// <summary>The user's data folder on Linux: $XDG_DATA_HOME when it is an absolute path, else ~/.local/share.</summary>
+    internal static string DataHome()
+    {
         var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        if (string.IsNullOrEmpty(data) || !Path.IsPathRooted(data))
-            data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
-        return new(Path.Combine(data, install.LinuxDir), install.LinuxLauncherFile);
+        return string.IsNullOrEmpty(data) || !Path.IsPathRooted(data)
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share")
+            : data;
     }
 
     static StringComparison PathComparison => OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;

@@ -155,7 +155,7 @@ public sealed class ReleaseClient : IDisposable
     }
 
     /// <summary>A failure of the connection or the server, not a cancellation by the caller.</summary>
-    static bool IsNetwork(Exception e, CancellationToken ct) =>
+    internal static bool IsNetwork(Exception e, CancellationToken ct) =>
         e is HttpRequestException or IOException || e is TaskCanceledException && !ct.IsCancellationRequested;
 
     public void Dispose() => http.Dispose();
