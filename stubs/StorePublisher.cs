@@ -14,7 +14,7 @@ public sealed record ReleaseSpec(Product Product, Platform Platform, string Chan
 public static class StorePublisher
 {
     /// <summary>Files every file under <paramref name="folder"/> as the newest release of its target and channel. The notes of the release it replaces are carried on.</summary>
-    public static Manifest PublishRelease(string store, string folder, ReleaseSpec spec, ECDsa? key = null)
+    public static Manifest PublishRelease(string store, string folder, ReleaseSpec spec)
     {
         var chunksDir = Path.Combine(store, "chunks");
         Directory.CreateDirectory(chunksDir);
@@ -63,7 +63,7 @@ public static class StorePublisher
             Notes = (spec.Note is null ? earlier : earlier.Prepend(spec.Note)).ToList(),
         };
         Directory.CreateDirectory(dir);
-        WriteSigned(manifestFile, manifest.ToJsonBytes(), key);
+        WriteSigned(manifestFile, manifest.ToJsonBytes());
         return manifest;
     }
 
@@ -72,7 +72,7 @@ public static class StorePublisher
     /// as a catalog document whose card paths name local files, relative to <paramref name="gamesFile"/>; their store
     /// addresses may be relative to <paramref name="baseUrl"/>.
     /// </summary>
-    public static Catalog PublishCatalog(string store, string gamesFile, string baseUrl, ECDsa? key = null)
+    public static Catalog PublishCatalog(string store, string gamesFile, string baseUrl)
     {
         var input = JsonSerializer.Deserialize(File.ReadAllBytes(gamesFile), ReleaseJsonContext.Default.Catalog)
             ?? throw new InvalidDataException(gamesFile + " is empty.");
@@ -91,7 +91,7 @@ public static class StorePublisher
         }
         var catalog = new Catalog(Manifest.CurrentSchema, DateTimeOffset.UtcNow, games);
         Directory.CreateDirectory(store);
-        WriteSigned(Path.Combine(store, "catalog.json"), JsonSerializer.SerializeToUtf8Bytes(catalog, ReleaseJsonContext.Writer.Catalog), key);
+        WriteSigned(Path.Combine(store, "catalog.json"), JsonSerializer.SerializeToUtf8Bytes(catalog, ReleaseJsonContext.Writer.Catalog));
         return catalog;
     }
 

@@ -17,20 +17,24 @@ public sealed class BootTests
         LauncherBoot.FrontRequested += front;
         Directory.CreateDirectory(rig.Layout.LauncherDir);
         File.WriteAllText(rig.Layout.LauncherExe + ".old", "the replaced launcher");
-        BootResult Start(params string[] args) => LauncherBoot.Handle(args, Icon, rig.Layout, new DesktopPaths(), null, false, _ => null);
+        var downloaded = Path.Combine(rig.Root, "SelroNor");
+        File.WriteAllText(downloaded, "a single-file build started from elsewhere");
+        BootResult Start(string? from, params string[] args) =>
+            LauncherBoot.Handle(args, Icon, rig.Layout, new DesktopPaths(), from, from is not null, _ => null);
         try
         {
-            var first = Start("--updated");
-            var second = Start("--uninstall");
+            var first = Start(null, "--updated");
+            var second = Start(downloaded, "--uninstall");
 
             Assert.Equal((BootAction.Continue, true), (first.Action, first.Updated));
             Assert.False(File.Exists(rig.Layout.LauncherExe + ".old"));
             Assert.Equal((BootAction.Exit, 0, true), (second.Action, second.ExitCode, second.Uninstall));
+            Assert.False(File.Exists(rig.Layout.LauncherExe));
             SpinWait.SpinUntil(() => Volatile.Read(ref fronts) == 1, TimeSpan.FromSeconds(5));
             Assert.Equal(1, fronts);
 
             LauncherBoot.ReleaseInstance();
-            Assert.Equal(BootAction.Continue, Start().Action);
+            Assert.Equal(BootAction.Continue, Start(null).Action);
         }
         finally
         {

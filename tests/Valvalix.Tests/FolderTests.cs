@@ -7,13 +7,6 @@ public sealed class FolderTests
 {
     static CancellationToken Ct => TestContext.Current.CancellationToken;
 
-    static async Task<Manifest> InstallAsync(Rig rig, LauncherEngine engine)
-    {
-        var m = rig.Publish("1.0.0", rig.Folder("v1", ("data/a.bin", Rig.Random(200_000, 8))));
-        await engine.UpdateAsync(false, null!, Ct);
-        return m;
-    }
-
     static void AssertHolds(Manifest m, string dir)
     {
         foreach (var f in m.Files) Assert.Equal(f.Sha256, Hex.Sha256File(Path.Combine(dir, f.Path)));
@@ -24,7 +17,7 @@ public sealed class FolderTests
     {
         using var rig = new Rig();
         using var engine = rig.Engine();
-        var m = await InstallAsync(rig, engine);
+        var m = await rig.InstallAsync(engine);
         var to = Path.Combine(rig.Root, "elsewhere", "game");
 
         await engine.MoveGameAsync(to, null!, Ct);
@@ -42,7 +35,7 @@ public sealed class FolderTests
         if (!Directory.Exists("/dev/shm")) Assert.Skip("no second file system here");
         using var rig = new Rig();
         using var engine = rig.Engine();
-        var m = await InstallAsync(rig, engine);
+        var m = await rig.InstallAsync(engine);
         var to = Path.Combine("/dev/shm", "valvalix-move-" + Guid.NewGuid().ToString("N"));
         try
         {
@@ -60,7 +53,7 @@ public sealed class FolderTests
     {
         using var rig = new Rig();
         using var engine = rig.Engine();
-        var m = await InstallAsync(rig, engine);
+        var m = await rig.InstallAsync(engine);
         var copy = Path.Combine(rig.Root, "copy");
         foreach (var f in m.Files)
         {
@@ -100,7 +93,7 @@ public sealed class FolderTests
         var entry = Path.Combine(desktop.Applications!, "valvalix.desktop");
         Assert.Contains("StartupWMClass=SelroNor", File.ReadAllText(entry));
         using var engine = rig.Engine(desktop: desktop);
-        await InstallAsync(rig, engine);
+        await rig.InstallAsync(engine);
 
         await engine.UninstallAsync(Ct);
 

@@ -51,10 +51,18 @@ sealed class Rig : IDisposable
         return dir;
     }
 
-    public Manifest Publish(string version, string folder, Product product = Product.Game, string channel = "live") =>
-        StorePublisher.PublishRelease(Store, folder, new ReleaseSpec(product, Platform.Linux, channel, version,
+    public Manifest Publish(string version, string folder, Product product = Product.Game) =>
+        StorePublisher.PublishRelease(Store, folder, new ReleaseSpec(product, Platform.Linux, "live", version,
             product == Product.Game ? "valvalix.sh" : null, ["--fullscreen"], new ServerEndpoint("127.0.0.1", 9050),
             new ReleaseNote(version, DateTimeOffset.UtcNow, "Release " + version, ["A change."])));
+
+    /// <summary>Publishes a release of a big file and a small one, and installs it.</summary>
+    public async Task<Manifest> InstallAsync(LauncherEngine engine, string version = "1.0.0")
+    {
+        var m = Publish(version, Folder(version, ("data/big.bin", Random(6_000_000, 1)), ("data/old.txt", "old"u8.ToArray())));
+        await engine.UpdateAsync(false, null!, TestContext.Current.CancellationToken);
+        return m;
+    }
 
     public LauncherEngine Engine(Action<string>? hook = null, int parallelism = 4, string? launcherExe = null, IReadOnlyList<string>? baseUrls = null,
         DesktopPaths? desktop = null, Func<ProcessStartInfo, Process?>? start = null) => new(new EngineOptions

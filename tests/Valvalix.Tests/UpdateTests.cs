@@ -9,19 +9,12 @@ public sealed class UpdateTests
 {
     static CancellationToken Ct => TestContext.Current.CancellationToken;
 
-    static async Task<Manifest> InstallAsync(Rig rig, LauncherEngine engine, string version = "1.0.0")
-    {
-        var m = rig.Publish(version, rig.Folder(version, ("data/big.bin", Rig.Random(6_000_000, 1)), ("data/old.txt", "old"u8.ToArray())));
-        await engine.UpdateAsync(false, null!, Ct);
-        return m;
-    }
-
     [Fact]
     public async Task UpdateFetchesOnlyChangedChunksAndRemovesDroppedFiles()
     {
         using var rig = new Rig();
         using var engine = rig.Engine();
-        var v1 = await InstallAsync(rig, engine);
+        var v1 = await rig.InstallAsync(engine);
 
         var big = Rig.Random(6_000_000, 1);
         Rig.Random(2000, 2).CopyTo(big, 3_000_000);
@@ -63,7 +56,7 @@ public sealed class UpdateTests
     {
         using var rig = new Rig();
         using var engine = rig.Engine();
-        var v1 = await InstallAsync(rig, engine);
+        var v1 = await rig.InstallAsync(engine);
         var big = Path.Combine(rig.GameDir, "data/big.bin");
         using (var fs = File.OpenWrite(big)) { fs.Position = 100; fs.Write(new byte[64]); }
         rig.Requests.Clear();
@@ -113,7 +106,7 @@ public sealed class UpdateTests
     {
         using var rig = new Rig();
         using var engine = rig.Engine();
-        await InstallAsync(rig, engine, "2.0.0");
+        await rig.InstallAsync(engine, "2.0.0");
         var file = Path.Combine(rig.Store, "game-linux", "live", "manifest.json");
         var good = File.ReadAllBytes(file);
         void Edit(Action<JsonNode> change)
@@ -151,7 +144,7 @@ public sealed class UpdateTests
     public async Task AnUnreachableStoreIsOfflineAndTheGameStillStarts()
     {
         using var rig = new Rig();
-        using (var online = rig.Engine()) await InstallAsync(rig, online);
+        using (var online = rig.Engine()) await rig.InstallAsync(online);
         using var engine = rig.Engine(baseUrls: ["http://127.0.0.1:9/"]);
 
         var check = await engine.CheckAsync(Ct);

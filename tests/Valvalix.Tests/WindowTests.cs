@@ -30,7 +30,8 @@ public sealed class WindowTests
             [DemoState.Running] = s => s.Vm.View == LauncherView.Running,
             [DemoState.Offline] = s => s.Vm.View == LauncherView.Offline,
             [DemoState.OfflineNotInstalled] = s => s.Vm.View == LauncherView.OfflineNotInstalled,
-            [DemoState.DiskFull] = s => s.Vm.View == LauncherView.DiskFull,
+            [DemoState.DiskFull] = s => s.Vm.View == LauncherView.DiskFull && !s.Vm.GoEnabled && s.Vm.GoSub == "Needs 1.5 GB more space"
+                && s.Vm.StatusText.StartsWith("Needs 2.6 GB free") && s.Vm.StatusActionText == "Move…",
             [DemoState.Error] = s => s.Vm.View == LauncherView.Error,
             [DemoState.LauncherUpdate] = s => s.Vm.IsLauncherUpdate && !s.Vm.HasLauncherUpdateProblem,
             [DemoState.LauncherUpdateFailed] = s => s.Vm.HasLauncherUpdateProblem,
@@ -133,17 +134,6 @@ public sealed class WindowTests
         s.Vm.GoCommand.Execute(null);
 
         await s.Until(() => s.Vm.View == LauncherView.Running);
-    }
-
-    [AvaloniaFact]
-    public async Task DiskFullSaysHowMuchIsMissingAndHoldsTheButton()
-    {
-        var s = new Shown(DemoState.DiskFull);
-        await s.Until(() => s.Vm.View == LauncherView.DiskFull);
-        Assert.False(s.Vm.GoEnabled);
-        Assert.Equal("Needs 1.5 GB more space", s.Vm.GoSub);
-        Assert.StartsWith("Needs 2.6 GB free", s.Vm.StatusText);
-        Assert.Equal("Move…", s.Vm.StatusActionText);
     }
 
     [AvaloniaFact]

@@ -43,23 +43,6 @@ public static class LauncherBoot
         var updated = args.Contains("--updated");
         var log = EngineLog.For(layout.LogsDir, "launcher");
 
-        if (singleFile && processPath is not null && !InstallLayout.SamePath(processPath, layout.LauncherExe))
-        {
-            try
-            {
-                SelfInstall(processPath, layout, desktop, options, log);
-                var info = new ProcessStartInfo(layout.LauncherExe) { UseShellExecute = false, WorkingDirectory = layout.LauncherDir };
-                foreach (var a in args) info.ArgumentList.Add(a);
-                start(info)?.Dispose();
-                return new BootResult(BootAction.Exit, 0, uninstall, updated);
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
-            {
-                // This copy still works from where it is.
-                log.Error($"installing the launcher to {layout.LauncherExe} failed; running from {processPath}", e);
-            }
-        }
-
         Directory.CreateDirectory(layout.StateDir);
         var pipe = PipeName(layout);
         try { instanceLock = new FileStream(Path.Combine(layout.StateDir, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
@@ -74,6 +57,24 @@ public static class LauncherBoot
             }
             catch (Exception e) when (e is IOException or TimeoutException or UnauthorizedAccessException) { log.Warn("the running launcher didn't answer", e); }
             return new BootResult(BootAction.Exit, 0, uninstall, updated);
+        }
+
+        if (singleFile && processPath is not null && !InstallLayout.SamePath(processPath, layout.LauncherExe))
+        {
+            try
+            {
+                SelfInstall(processPath, layout, desktop, options, log);
+                ReleaseInstance();
+                var info = new ProcessStartInfo(layout.LauncherExe) { UseShellExecute = false, WorkingDirectory = layout.LauncherDir };
+                foreach (var a in args) info.ArgumentList.Add(a);
+                start(info)?.Dispose();
+                return new BootResult(BootAction.Exit, 0, uninstall, updated);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+            {
+                // This copy still works from where it is.
+                log.Error($"installing the launcher to {layout.LauncherExe} failed; running from {processPath}", e);
+            }
         }
 
         listening = new CancellationTokenSource();
@@ -113,6 +114,7 @@ public static class LauncherBoot
             {
                 await using var server = new NamedPipeServerStream(pipe, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                await server.ReadAsync(new byte[1], ct).ConfigureAwait(false);
                 FrontRequested?.Invoke();
             }
             catch (OperationCanceledException) { return; }

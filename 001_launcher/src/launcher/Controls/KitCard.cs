@@ -28,12 +28,41 @@ public sealed class KitCard : Decorator
     public static readonly StyledProperty<double> ContoursProperty =
         AvaloniaProperty.Register<KitCard, double>(nameof(Contours));
 
-    public IBrush? Fill { get => GetValue(FillProperty); set => SetValue(FillProperty, value); }
-    public BoxShadows Shadow { get => GetValue(ShadowProperty); set => SetValue(ShadowProperty, value); }
-    public Thickness Sides { get => GetValue(SidesProperty); set => SetValue(SidesProperty, value); }
-    public bool Ticks { get => GetValue(TicksProperty); set => SetValue(TicksProperty, value); }
-    public bool InnerRule { get => GetValue(InnerRuleProperty); set => SetValue(InnerRuleProperty, value); }
-    public double Contours { get => GetValue(ContoursProperty); set => SetValue(ContoursProperty, value); }
+    public IBrush? Fill
+    {
+        get => GetValue(FillProperty);
+        set => SetValue(FillProperty, value);
+    }
+
+    public BoxShadows Shadow
+    {
+        get => GetValue(ShadowProperty);
+        set => SetValue(ShadowProperty, value);
+    }
+
+    public Thickness Sides
+    {
+        get => GetValue(SidesProperty);
+        set => SetValue(SidesProperty, value);
+    }
+
+    public bool Ticks
+    {
+        get => GetValue(TicksProperty);
+        set => SetValue(TicksProperty, value);
+    }
+
+    public bool InnerRule
+    {
+        get => GetValue(InnerRuleProperty);
+        set => SetValue(InnerRuleProperty, value);
+    }
+
+    public double Contours
+    {
+        get => GetValue(ContoursProperty);
+        set => SetValue(ContoursProperty, value);
+    }
 
     static KitCard() => AffectsRender<KitCard>(FillProperty, ShadowProperty, SidesProperty, TicksProperty, InnerRuleProperty, ContoursProperty);
 

@@ -21,11 +21,9 @@ public static class Kit
     public static Color Accent => Palette("accent", "#FF8C26");
     public static Color Gold => Palette("gold", "#E8B04A");
     public static Color Bone => Palette("bone", "#EFE6D6");
-    public static Color Text => Palette("text", "#D9D0C1");
     public static Color Muted => Palette("muted", "#9A9183");
     public static Color Dim => Palette("dim", "#B8AFA1");
     public static Color Panel => Palette("panel", "#16130F");
-    public static Color Raised => Palette("raised", "#221D17");
     public static Color Deep => Palette("deep", "#0C0A08");
     public static Color Ember => Palette("ember", "#FF7A1A");
 

@@ -35,7 +35,7 @@ public static class Format
 
     public static string Count(int n) => n.ToString("N0", Culture);
 
-    /// <summary>A transferred amount without the noise of decimals: "412 MB".</summary>
+    /// <summary>A transferred amount as <see cref="Bytes"/> writes it: "412 MB", "1.2 GB".</summary>
     public static string Amount(long bytes) => Bytes(bytes);
 
     /// <summary>"38.2 MB/s"; empty while there is no rate yet.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Avalonia.Media.Imaging;
 using Valvalix.Patch;
 
@@ -13,7 +14,7 @@ public sealed class OtherGameItem
         ChooseCommand = new RelayCommand(() => choose(this));
         // A card file that can't be read simply shows no art.
         try { CardBitmap = game.CardFile is { } file ? new Bitmap(file) : null; }
-        catch (Exception) { CardBitmap = null; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { CardBitmap = null; }
     }
 
     public OtherGame Game { get; }

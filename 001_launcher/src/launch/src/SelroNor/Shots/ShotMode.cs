@@ -43,7 +43,7 @@ public static class ShotMode
             var t = frame / Fps;
             if (frame > 0) AnimClock.Advance(1 / Fps);
             if (frame == Frame(0.2, frames) && options.ShotMouse is { } mouse) window.MouseMove(mouse, RawInputModifiers.None);
-            if (frame == Frame(0.25, frames) && options.ShotTip is { } tip) OpenTip(window, tip);
+            if (frame == Frame(0.25, frames) && options.ShotTip is { } tip) OpenTip(window, tip, options.ShotMouse is null);
             for (var k = 0; k < options.ShotKeys.Length; k++)
                 if (frame == Frame(0.3 + k / 3.0, frames)) Press(window, options.ShotKeys[k]);
 
@@ -70,12 +70,19 @@ public static class ShotMode
         window.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, null);
     }
 
-    /// <summary>Opens the tooltip of the control of that name.</summary>
-    private static void OpenTip(Window window, string name)
+    /// <summary>Opens the tooltip of the control of that name; the pointer goes to its centre first unless --shot-mouse put it somewhere.</summary>
+    private static void OpenTip(Window window, string name, bool pointToIt)
     {
         var control = window.GetVisualDescendants().OfType<Control>().FirstOrDefault(c => c.Name == name);
-        if (control is null) Console.Error.WriteLine($"shot: no control named '{name}' for --shot-tip.");
-        else ToolTip.SetIsOpen(control, true);
+        if (control is null)
+        {
+            Console.Error.WriteLine($"shot: no control named '{name}' for --shot-tip.");
+            return;
+        }
+        // A tip with no placement of its own opens at the pointer.
+        if (pointToIt && control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window) is { } centre)
+            window.MouseMove(centre, RawInputModifiers.None);
+        ToolTip.SetIsOpen(control, true);
     }
 
     private static bool Save(Window window, string path)
