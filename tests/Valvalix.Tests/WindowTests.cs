@@ -174,6 +174,7 @@ public sealed class WindowTests
         s.Vm.Saved += () => saves++;
         s.Click(s.Find<Button>("GearButton"));
         var settings = s.Find<SettingsView>();
+        await s.Until(() => settings.RenderTransform is null);
         var choices = settings.GetLogicalDescendants().OfType<Segmented>().ToList();
 
         s.Click((Button)choices[0].Children[2]);
