@@ -25,9 +25,11 @@ sealed class Shown
 
     public Shown(DemoState? state, string? error = null) : this(new LaunchOptions { Demo = true, DemoState = state, Error = error }) { }
 
-    public Shown(LaunchOptions options)
+    public Shown(LaunchOptions options) : this(App.Start(options)) { }
+
+    public Shown(MainWindow window)
     {
-        Window = App.Start(options);
+        Window = window;
         Window.Closed += (_, _) => Closed = true;
         Window.Show();
     }

@@ -51,6 +51,7 @@ public sealed class WindowTests
         var bad = new Shown(null, SelroNor.LaunchOptions.Parse(["--demo-state=nonsense"]).Error);
         await bad.Until(() => bad.Vm.View == LauncherView.Error);
         Assert.StartsWith("Unknown demo state 'nonsense'. One of: Checking, NotInstalled,", bad.Find<TextBlock>("ProblemText").Text);
+        Assert.Equal("--shot-at wants seconds, not 'soon'.", SelroNor.LaunchOptions.Parse(["--shot-at=soon"]).Error);
     }
 
     [AvaloniaFact]
@@ -243,6 +244,8 @@ public sealed class WindowTests
         await s.Until(() => first.Parent is null);
         s.Click((await Ask()).FindControl<Button>("KeepButton")!);
         Assert.False(dialogs.IsOpen);
+        await Ask(); // asked again at once, while the last prompt still fades out
+        s.Key(Key.Escape);
         await s.Until(() => first.Parent is null);
         Assert.False(s.Closed);
 
@@ -308,6 +311,61 @@ public sealed class LiveTests
             Assert.True(File.Exists(Path.Combine(live.Vm.GameDir, "valvalix.sh")));
         }
         finally { Environment.SetEnvironmentVariable(ReleaseConfig.CdnVariable, null); }
+    }
+
+    [AvaloniaFact]
+    public async Task AGameThatEndsAtOnceBringsPlayBack()
+    {
+        using var rig = new Rig();
+        rig.Publish("1.0.0", rig.Folder("v1"));
+        // The game has ended before its process is handed back, as one that fails at its start does.
+        using var engine = rig.Engine(start: info => { var p = System.Diagnostics.Process.Start(info)!; p.WaitForExit(); return p; });
+        await engine.UpdateAsync(false, null!, TestContext.Current.CancellationToken);
+        var s = new Shown(new MainWindow(new MainViewModel(engine)));
+        _ = s.Vm.StartAsync();
+        await s.Until(() => s.Vm.View == LauncherView.UpToDate);
+
+        s.Vm.GoCommand.Execute(null);
+
+        await s.Until(() => s.Vm.View == LauncherView.UpToDate && File.Exists(Path.Combine(rig.GameDir, "valvalix.sh.args")), 10);
+    }
+
+    [AvaloniaFact]
+    public async Task ALauncherThatDidNotUpdateCarriesOnListsTheOtherGamesAndPlays()
+    {
+        using var rig = new Rig();
+        rig.Publish("1.0.0", rig.Folder("v1"));
+        var exe = Path.Combine(rig.Root, "installed", "selronor");
+        var src = Path.Combine(rig.Root, "src", "launcher");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        Directory.CreateDirectory(src);
+        File.WriteAllText(exe, "the old launcher");
+        File.WriteAllBytes(Path.Combine(src, "selronor"), Rig.Random(300_000, 11));
+        // The new launcher is filed, but its bytes can't be had.
+        File.Delete(Path.Combine(rig.Store, "chunks", rig.Publish("1.1.0", src, Product.Launcher).Files[0].Chunks[0].H));
+        var games = Path.Combine(rig.Root, "games.json");
+        File.WriteAllBytes(Path.Combine(rig.Root, "card.png"), Rig.Random(100, 12));
+        File.WriteAllText(games, """
+            { "schema": 1, "published": "2026-12-01T00:00:00Z", "games": [ { "slug": "scrumble", "name": "Scrumble", "tagline": "t",
+              "page": "https://example.com/", "accent": "#FFC83D", "order": 1, "channel": "live", "storeUrls": ["scrumble/"],
+              "card": { "path": "card.png", "sha256": "" }, "install": { "windowsDir": "Scrumble", "linuxDir": "scrumble",
+              "windowsLauncherExe": "s.exe", "linuxLauncherFile": "scrumble-launcher", "linuxDesktopId": "scrumble", "wmClass": "S",
+              "windowsShortcut": "Scrumble" } } ] }
+            """);
+        Valvalix.Stubs.StorePublisher.PublishCatalog(rig.Store, games, rig.Server.Url);
+        using var engine = rig.Engine(launcherExe: exe);
+        await engine.UpdateAsync(false, null!, TestContext.Current.CancellationToken);
+        var s = new Shown(new MainWindow(new MainViewModel(engine)));
+        _ = s.Vm.StartAsync();
+        await s.Until(() => s.Vm.HasLauncherUpdateProblem);
+        s.Vm.ContinueCommand.Execute(null);
+        await s.Until(() => s.Vm.View == LauncherView.UpToDate && s.Vm.HasOtherGames);
+
+        s.Vm.GoCommand.Execute(null);
+        await s.Until(() => s.Vm.HasLauncherUpdateProblem); // Play asks first, and the launcher tries again
+        s.Vm.ContinueCommand.Execute(null);
+
+        await s.Until(() => rig.Started.Any(i => i.ArgumentList.Contains(Path.Combine(rig.GameDir, "valvalix.sh"))));
     }
 
     [Fact]

@@ -34,6 +34,13 @@ public sealed class DialogHost : Panel
 
     public void Show(Control card, Action onEscape, Control? focus = null, bool byKey = false)
     {
+        // A card asked for again while its last close still fades out leaves that close first.
+        if (_stack.FirstOrDefault(x => ReferenceEquals(x.Card, card)) is { } fading)
+        {
+            Children.Remove(fading.Dim);
+            Children.Remove(card);
+            _stack.Remove(fading);
+        }
         var top = TopLevel.GetTopLevel(this);
         var dim = new Border { Background = Brushes.Black, Opacity = 0 };
         var entry = new Entry { Dim = dim, Card = card, OnEscape = onEscape, Opened = AnimClock.Now,

@@ -54,7 +54,11 @@ public sealed record LaunchOptions
                     break;
                 case "--shot": options = options with { ShotPath = value }; break;
                 case "--shot-intro": options = options with { ShotIntroDir = value }; break;
-                case "--shot-at": options = options with { ShotAt = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture) }; break;
+                case "--shot-at":
+                    options = double.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out var at)
+                        ? options with { ShotAt = at }
+                        : options with { Error = $"--shot-at wants seconds, not '{value}'." };
+                    break;
                 case "--size":
                 {
                     var parts = value.ToLowerInvariant().Split('x');

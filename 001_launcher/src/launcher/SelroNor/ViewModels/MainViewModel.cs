@@ -520,7 +520,11 @@ public sealed class MainViewModel : Observable
         _checkedAt = DateTime.UtcNow;
         // The new launcher comes before the game: there's no point updating the game
         // with the launcher about to be replaced.
-        if (r.LauncherUpdateAvailable && r.State != GameState.Offline) { await UpdateLauncherAsync(); return; }
+        if (r.LauncherUpdateAvailable && r.State != GameState.Offline)
+        {
+            await UpdateLauncherAsync();
+            if (IsLauncherUpdate) return; // the new launcher is starting; one that didn't update carries on
+        }
         StartPinging();
         StartUpdateWatch();
         if (!_otherGamesLoaded) _ = LoadOtherGamesAsync();
@@ -651,7 +655,7 @@ public sealed class MainViewModel : Observable
             if (r.LauncherUpdateAvailable && r.State != GameState.Offline)
             {
                 await UpdateLauncherAsync();
-                return;
+                if (IsLauncherUpdate) return;
             }
             if (View is LauncherView.UpToDate or LauncherView.Offline) Launch();
             return;
@@ -894,6 +898,8 @@ public sealed class MainViewModel : Observable
         {
             _game = _engine.Launch();
             _game.Exited += OnGameExited;
+            // A game that has already ended never raises Exited to a listener added now.
+            if (_game.HasExited) OnGameExited(_game, EventArgs.Empty);
             // Remember what was just played.
             if ((_check?.Latest?.Version ?? _check?.InstalledVersion) is { } played
                 && _engine.Settings.LastSeenVersion != played)
@@ -921,7 +927,8 @@ public sealed class MainViewModel : Observable
     private void OnGameExited(object? sender, EventArgs e) =>
         Dispatcher.UIThread.Post(() =>
         {
-            if (_game != null) _game.Exited -= OnGameExited;
+            if (_game == null) return; // heard already
+            _game.Exited -= OnGameExited;
             _game = null;
             _ = CheckAsync();
         });
