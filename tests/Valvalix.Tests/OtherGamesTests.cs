@@ -11,19 +11,7 @@ public sealed class OtherGamesTests
     public async Task TheCatalogListsTheOtherGamesAndSwitchingFetchesOrOpensTheirLauncher()
     {
         using var rig = new Rig();
-        var src = Path.Combine(rig.Root, "catalog-src");
-        Directory.CreateDirectory(src);
-        File.WriteAllBytes(Path.Combine(src, "card.png"), Rig.Random(1000, 9));
-        string Game(string slug, string file, int order) => $$"""
-            { "slug": "{{slug}}", "name": "{{slug}}", "tagline": "t", "page": "https://example.com/", "accent": "#FFC83D", "order": {{order}},
-              "channel": "live", "storeUrls": ["{{slug}}/"], "card": { "path": "card.png", "sha256": "" },
-              "install": { "windowsDir": "{{slug}}", "linuxDir": "{{slug}}", "windowsLauncherExe": "{{slug}}.exe", "linuxLauncherFile": "{{file}}",
-                           "linuxDesktopId": "{{slug}}", "wmClass": "Other", "windowsShortcut": "{{slug}}" } }
-            """;
-        File.WriteAllText(Path.Combine(src, "games.json"), $$"""
-            { "schema": 1, "published": "2026-12-01T00:00:00Z", "games": [ {{Game("valvalix", "selronor", 1)}}, {{Game("scrumble", "scrumble-launcher", 2)}}, {{Game("gear", "gear-launcher", 3)}} ] }
-            """);
-        StorePublisher.PublishCatalog(rig.Store, Path.Combine(src, "games.json"), rig.Server.Url);
+        var card = rig.PublishCatalog(("valvalix", "selronor"), ("scrumble", "scrumble-launcher"), ("gear", "gear-launcher"));
         var launcher = Path.Combine(rig.Root, "src", "scrumble");
         Directory.CreateDirectory(launcher);
         File.WriteAllBytes(Path.Combine(launcher, "scrumble-launcher"), Rig.Random(300_000, 10));
@@ -34,7 +22,7 @@ public sealed class OtherGamesTests
 
         Assert.Equal(["scrumble", "gear"], games.Select(g => g.Entry.Slug));
         Assert.All(games, g => Assert.False(g.Installed));
-        Assert.Equal(Hex.Sha256File(Path.Combine(src, "card.png")), Hex.Sha256File(games[0].CardFile!));
+        Assert.Equal(Hex.Sha256File(card), Hex.Sha256File(games[0].CardFile!));
 
         await engine.SwitchToAsync(games[0], null!, Ct);
         var started = rig.Started.Last().FileName;

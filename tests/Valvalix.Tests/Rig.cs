@@ -56,6 +56,38 @@ sealed class Rig : IDisposable
             product == Product.Game ? "valvalix.sh" : null, ["--fullscreen"], new ServerEndpoint("127.0.0.1", 9050),
             new ReleaseNote(version, DateTimeOffset.UtcNow, "Release " + version, ["A change."])));
 
+    /// <summary>The installed launcher a self-update replaces, and a newer one of <paramref name="bytes"/> filed as release 1.1.0.</summary>
+    public (string Exe, Manifest Newer) Launchers(byte[] bytes)
+    {
+        var exe = Path.Combine(Root, "installed", "selronor");
+        var src = Path.Combine(Root, "src", "launcher");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        Directory.CreateDirectory(src);
+        File.WriteAllText(exe, "the old launcher");
+        File.WriteAllBytes(Path.Combine(src, "selronor"), bytes);
+        return (exe, Publish("1.1.0", src, Product.Launcher));
+    }
+
+    /// <summary>The signed catalog of these games, in this order, each with the same card; returns the card's file.</summary>
+    public string PublishCatalog(params (string Slug, string LauncherFile)[] games)
+    {
+        var src = Path.Combine(Root, "catalog-src");
+        Directory.CreateDirectory(src);
+        var card = Path.Combine(src, "card.png");
+        File.WriteAllBytes(card, Random(1000, 9));
+        string Game(string slug, string file, int order) => $$"""
+            { "slug": "{{slug}}", "name": "{{slug}}", "tagline": "t", "page": "https://example.com/", "accent": "#FFC83D", "order": {{order}},
+              "channel": "live", "storeUrls": ["{{slug}}/"], "card": { "path": "card.png", "sha256": "" },
+              "install": { "windowsDir": "{{slug}}", "linuxDir": "{{slug}}", "windowsLauncherExe": "{{slug}}.exe", "linuxLauncherFile": "{{file}}",
+                           "linuxDesktopId": "{{slug}}", "wmClass": "Other", "windowsShortcut": "{{slug}}" } }
+            """;
+        File.WriteAllText(Path.Combine(src, "games.json"), $$"""
+            { "schema": 1, "published": "2026-12-01T00:00:00Z", "games": [ {{string.Join(", ", games.Select((g, i) => Game(g.Slug, g.LauncherFile, i + 1)))}} ] }
+            """);
+        StorePublisher.PublishCatalog(Store, Path.Combine(src, "games.json"), Server.Url);
+        return card;
+    }
+
     /// <summary>Publishes a release of a big file and a small one, and installs it.</summary>
     public async Task<Manifest> InstallAsync(LauncherEngine engine, string version = "1.0.0")
     {

@@ -161,15 +161,9 @@ public sealed class UpdateTests
     public async Task ANewerLauncherReplacesTheInstalledOneAndRestartsIt()
     {
         using var rig = new Rig();
-        var exe = Path.Combine(rig.Root, "installed", "selronor");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
-        File.WriteAllText(exe, "the old launcher");
         rig.Publish("1.0.0", rig.Folder("game"));
         var newer = Rig.Random(500_000, 6);
-        var launcher = Path.Combine(rig.Root, "src", "launcher");
-        Directory.CreateDirectory(launcher);
-        File.WriteAllBytes(Path.Combine(launcher, "selronor"), newer);
-        rig.Publish("1.1.0", launcher, Product.Launcher);
+        var exe = rig.Launchers(newer).Exe;
         using var engine = rig.Engine(launcherExe: exe);
 
         Assert.True((await engine.CheckAsync(Ct)).LauncherUpdateAvailable);

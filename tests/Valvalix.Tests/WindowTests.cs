@@ -335,24 +335,10 @@ public sealed class LiveTests
     {
         using var rig = new Rig();
         rig.Publish("1.0.0", rig.Folder("v1"));
-        var exe = Path.Combine(rig.Root, "installed", "selronor");
-        var src = Path.Combine(rig.Root, "src", "launcher");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
-        Directory.CreateDirectory(src);
-        File.WriteAllText(exe, "the old launcher");
-        File.WriteAllBytes(Path.Combine(src, "selronor"), Rig.Random(300_000, 11));
         // The new launcher is filed, but its bytes can't be had.
-        File.Delete(Path.Combine(rig.Store, "chunks", rig.Publish("1.1.0", src, Product.Launcher).Files[0].Chunks[0].H));
-        var games = Path.Combine(rig.Root, "games.json");
-        File.WriteAllBytes(Path.Combine(rig.Root, "card.png"), Rig.Random(100, 12));
-        File.WriteAllText(games, """
-            { "schema": 1, "published": "2026-12-01T00:00:00Z", "games": [ { "slug": "scrumble", "name": "Scrumble", "tagline": "t",
-              "page": "https://example.com/", "accent": "#FFC83D", "order": 1, "channel": "live", "storeUrls": ["scrumble/"],
-              "card": { "path": "card.png", "sha256": "" }, "install": { "windowsDir": "Scrumble", "linuxDir": "scrumble",
-              "windowsLauncherExe": "s.exe", "linuxLauncherFile": "scrumble-launcher", "linuxDesktopId": "scrumble", "wmClass": "S",
-              "windowsShortcut": "Scrumble" } } ] }
-            """);
-        Valvalix.Stubs.StorePublisher.PublishCatalog(rig.Store, games, rig.Server.Url);
+        var (exe, newer) = rig.Launchers(Rig.Random(300_000, 11));
+        File.Delete(Path.Combine(rig.Store, "chunks", newer.Files[0].Chunks[0].H));
+        rig.PublishCatalog(("scrumble", "scrumble-launcher"));
         using var engine = rig.Engine(launcherExe: exe);
         await engine.UpdateAsync(false, null!, TestContext.Current.CancellationToken);
         var s = new Shown(new MainWindow(new MainViewModel(engine)));
