@@ -4,7 +4,7 @@ using Avalonia;
 namespace SelroNor.Theme;
 
 /// <summary>The crest's shape in its own 22 × 12 box.</summary>
-public static class FlameGeometry
+public static class CrestGeometry
 {
     /// <summary>The ridge from the left foot over the peak to the right foot: the line the charge runs along.</summary>
     public static readonly IReadOnlyList<Point> RidgeLine =
