@@ -181,7 +181,7 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
         if (sameVersion && IsWhole(installed!))
             return new CheckResult(GameState.UpToDate, latest.ToReleaseInfo(), installedInfo, installedVersion, 0, 0, free, launcherUpdate, null);
 
-        // RepairStaging off: this is a read, not the update — nothing written, nothing to undo.
+        // No scan: this is a read, not the update — nothing written, nothing to undo.
         var plan = UpdatePlanner.Build(latest, installed, GameDir, StagingFilesDir, new StagingCache(Path.Combine(Layout.StagingDir, "chunks")),
             scan: false, repair: false, meter: null, ct: ct);
         if (sameVersion && plan.NothingToDo)
@@ -562,7 +562,7 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
                 using (var files = new LocalFiles())
                 {
                     await using var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None);
-                    var buffer = new byte[4 * 1024 * 1024];
+                    var buffer = new byte[FastCdc.MaxSize];
                     foreach (var c in file.Chunks)
                     {
                         var bytes = buffer.AsMemory(0, c.S);
@@ -632,14 +632,13 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
                 var layout = InstallLayout.ForBrand(entry.Install!, Platform);
 
                 // When this launcher runs against an overridden release server, the launcher it starts is pointed at the entry's own store.
-                var cdnOverride = Environment.GetEnvironmentVariable("VALVALIX_CDN");
+                var cdnOverride = Environment.GetEnvironmentVariable(ReleaseConfig.CdnVariable);
 
                 void Relay(ProcessStartInfo info)
                 {
                     if (string.IsNullOrWhiteSpace(cdnOverride) || entry.StoreUrls.Count <= 0) return;
-#pragma warning disable ssh003 // one value, set in the UseShellExecute=false ProcessStartInfo.Environment — never on a command line
-                    info.Environment["VALVALIX_CDN"] = string.Join(';', entry.StoreUrls);
-#pragma warning restore ssh003
+                    // One value, set in the UseShellExecute=false ProcessStartInfo.Environment — never on a command line.
+                    info.Environment[ReleaseConfig.CdnVariable] = string.Join(';', entry.StoreUrls);
                 }
 
                 // -- already installed: open it --

@@ -113,7 +113,7 @@ public static class UpdatePlanner
 
             // Candidate list by hash - installed + target files.
             var local = LocalCandidates(target, installed, files, gameDir, scan);
-            var buf = scan ? new byte[1 << 22] : Array.Empty<byte>();
+            var buf = scan ? new byte[FastCdc.MaxSize] : Array.Empty<byte>();
 
             // Reader for checking chunks in local files.
             using var localSnapshot = new LocalFiles();

@@ -140,7 +140,7 @@ internal sealed class Updater
         // A chunk that doesn't come from the local files is dropped from the cache once the last file that uses it is built.
         var evict = plan.Chunks.Values.Where(c => c.Source != ChunkSource.Local).ToLookup(c => c.LastUse);
 
-        var buffer = new byte[4 * 1024 * 1024];
+        var buffer = new byte[FastCdc.MaxSize];
         using var local = new LocalFiles();
 
         foreach (var (f, index) in build)
