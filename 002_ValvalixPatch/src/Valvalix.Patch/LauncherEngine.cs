@@ -222,14 +222,10 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
 
             var updater = new Updater(Layout, Client, Logger, parallelism: Math.Max(1, options.Parallelism), options.Hook);
             UpdatePlan plan;
+            await using (var meter = new ProgressMeter(progress, UpdatePhase.Scanning, 0, target.Files.Count, emitFiles: true))
             {
-                var scan = new ProgressMeter(progress, UpdatePhase.Scanning, 0, target.Files.Count, emitFiles: true);
-                try
-                {
-                    plan = await Task.Run(() => UpdatePlanner.Build(target, installed, GameDir, updater.StagingFilesDir, updater.Cache,
-                        scan: true, repair, scan, ct), ct).ConfigureAwait(false);
-                }
-                finally { if (scan is not null) await scan.DisposeAsync(); }
+                plan = await Task.Run(() => UpdatePlanner.Build(target, installed, GameDir, updater.StagingFilesDir, updater.Cache,
+                    scan: true, repair, meter, ct), ct).ConfigureAwait(false);
             }
 
             var by = plan.Files.GroupBy(f => f.Status).ToDictionary(g => g.Key, g => g.Count());
@@ -545,16 +541,13 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
 
         // Fetch what this launcher doesn't already hold, in parallel, before the file is assembled.
         var fetched = new ConcurrentDictionary<string, byte[]>(StringComparer.Ordinal);
-        var meter = new ProgressMeter(progress, UpdatePhase.Downloading, fetch.Sum(c => c.Z), 1, emitFiles: true);
-        try
+        await using (var meter = new ProgressMeter(progress, UpdatePhase.Downloading, fetch.Sum(c => c.Z), 1, emitFiles: true))
         {
             await Parallel.ForEachAsync(fetch, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, options.Parallelism), CancellationToken = ct },
                 async (c, token) => fetched[c.H] = await releaseClient.DownloadChunkAsync(c, meter.Add, token).ConfigureAwait(false)).ConfigureAwait(false);
         }
-        finally { if (meter is not null) await meter.DisposeAsync(); }
 
-        var verify = new ProgressMeter(progress, UpdatePhase.Verifying, file.Size, 1, emitFiles: true);
-        try
+        await using (var verify = new ProgressMeter(progress, UpdatePhase.Verifying, file.Size, 1, emitFiles: true))
         {
             var part = newPath + ".part";
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
@@ -588,7 +581,6 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
             FileOps.MoveWithRetry(part, newPath);
             verify.FileDone(file.Path);
         }
-        finally { if (verify is not null) await verify.DisposeAsync(); }
     }
 
     // -- other games ------------------------------------------------------------
@@ -870,8 +862,7 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
     /// <summary>Our game is already in <paramref name="dir"/>: point at it. Every file is re-hashed against the manifest; only then is the state written (a crash loses nothing — the next start scans).</summary>
     async Task AdoptAsync(string dir, InstalledGame installed, IProgress<UpdateProgress>? progress, CancellationToken ct)
     {
-        ProgressMeter? meter = new(progress, UpdatePhase.Scanning, installed.Manifest.InstallBytes, installed.Manifest.Files.Count, emitFiles: true);
-        try
+        await using (var meter = new ProgressMeter(progress, UpdatePhase.Scanning, installed.Manifest.InstallBytes, installed.Manifest.Files.Count, emitFiles: true))
         {
             var records = new Dictionary<string, FileRecord>(StringComparer.Ordinal);
             if (await Task.Run(() =>
@@ -898,7 +889,6 @@ public sealed class LauncherEngine : ILauncherEngine, IDisposable
             // It's our build but not whole: take the folder anyway; the next update fetches what is missing.
             Logger.Info($"pointed at {dir}: it isn't a complete {installed.Manifest.Version}; the next install keeps what is right there");
         }
-        finally { if (meter is not null) await meter.DisposeAsync(); }
     }
 
     /// <summary>Move the game tree from <paramref name="from"/> to <paramref name="to"/>: a rename where the folders allow it

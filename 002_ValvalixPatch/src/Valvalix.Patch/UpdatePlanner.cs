@@ -21,147 +21,142 @@ public static class UpdatePlanner
         StagingCache cache, bool scan, bool repair,
         ProgressMeter? meter = null, CancellationToken ct = default)
     {
-        UpdatePlan Plan()
+        var oldFiles = installed?.Manifest.Files.ToDictionary(f => f.Path, StringComparer.Ordinal)
+            ?? new Dictionary<string, ManifestFile>(StringComparer.Ordinal);
+        var files = new List<FilePlan>(target.Files.Count);
+        foreach (var f in target.Files)
+            files.Add(new FilePlan(f, ManifestPaths.Resolve(gameDir, f.Path), ManifestPaths.Resolve(stagingFilesDir, f.Path)));
+        long scanned = 0;
+        void Scanned(long n) { scanned += n; meter?.Add(n); }
+
+        if (meter != null)
+            meter.Total = files.Where(p => scan && WillHash(p, installed, oldFiles, repair)).Sum(p => p.File.Size);
+
+        foreach (var p in files)
         {
-            var oldFiles = installed?.Manifest.Files.ToDictionary(f => f.Path, StringComparer.Ordinal)
-                ?? new Dictionary<string, ManifestFile>(StringComparer.Ordinal);
-            var files = new List<FilePlan>(target.Files.Count);
-            foreach (var f in target.Files)
-                files.Add(new FilePlan(f, ManifestPaths.Resolve(gameDir, f.Path), ManifestPaths.Resolve(stagingFilesDir, f.Path)));
-            long scanned = 0;
-            void Scanned(long n) { scanned += n; meter?.Add(n); }
-
-            if (meter != null)
-                meter.Total = files.Where(p => scan && WillHash(p, installed, oldFiles, repair)).Sum(p => p.File.Size);
-
-            foreach (var p in files)
+            ct.ThrowIfCancellationRequested();
+            meter?.SetFile(p.File.Path);
+            // Trust the entry if the file is unchanged since it was recorded
+            // and the old manifest declared the same hash.
+            var had = installed?.Files.GetValueOrDefault(p.File.Path);
+            var now = FileRecord.Of(p.Full);
+            bool fresh = had != null && now != null && had == now && oldFiles.ContainsKey(p.File.Path);
+            if (!repair && fresh && oldFiles[p.File.Path].Sha256 == p.File.Sha256)
             {
-                ct.ThrowIfCancellationRequested();
-                meter?.SetFile(p.File.Path);
-                // Trust the entry if the file is unchanged since it was recorded
-                // and the old manifest declared the same hash.
-                var had = installed?.Files.GetValueOrDefault(p.File.Path);
-                var now = FileRecord.Of(p.Full);
-                bool fresh = had != null && now != null && had == now && oldFiles.ContainsKey(p.File.Path);
-                if (!repair && fresh && oldFiles[p.File.Path].Sha256 == p.File.Sha256)
+                p.Status = FileStatus.Current;
+                p.Record = now;
+            }
+            else if (now is not null && now.Size == p.File.Size && (repair || !fresh))
+            {
+                if (!scan)
                 {
                     p.Status = FileStatus.Current;
                     p.Record = now;
                 }
-                else if (now is not null && now.Size == p.File.Size && (repair || !fresh))
+                else if (LocalFiles.HashFile(p.Full, Scanned, ct) == p.File.Sha256)
+                {
+                    p.Status = FileStatus.Current;
+                    p.Record = FileRecord.Of(p.Full); // re-read after hashing
+                }
+                else p.Status = FileStatus.Needed;
+            }
+            else p.Status = FileStatus.Needed;
+
+            if (p.Status == FileStatus.Needed)
+            {
+                var s = new FileInfo(p.Staged);
+                if (s.Exists && s.Length == p.File.Size)
                 {
                     if (!scan)
                     {
-                        p.Status = FileStatus.Current;
-                        p.Record = now;
+                        p.Status = FileStatus.Staged;
                     }
-                    else if (LocalFiles.HashFile(p.Full, Scanned, ct) == p.File.Sha256)
+                    else
                     {
-                        p.Status = FileStatus.Current;
-                        p.Record = FileRecord.Of(p.Full); // re-read after hashing
-                    }
-                    else p.Status = FileStatus.Needed;
-                }
-                else p.Status = FileStatus.Needed;
-
-                if (p.Status == FileStatus.Needed)
-                {
-                    var s = new FileInfo(p.Staged);
-                    if (s?.Exists == true && s.Length == p.File.Size)
-                    {
-                        if (!scan)
+                        if (meter != null) meter.Total += p.File.Size;
+                        if (LocalFiles.HashFile(p.Staged, Scanned, ct) == p.File.Sha256)
                         {
                             p.Status = FileStatus.Staged;
                         }
                         else
                         {
-                            if (meter != null) meter.Total += p.File.Size;
-                            if (LocalFiles.HashFile(p.Staged, Scanned, ct) == p.File.Sha256)
-                            {
-                                p.Status = FileStatus.Staged;
-                            }
-                            else
-                            {
-                                FileOps.TryDelete(p.Staged);
-                            }
+                            FileOps.TryDelete(p.Staged);
                         }
                     }
                 }
-                meter?.FileDone();
             }
-
-            var chunks = new Dictionary<string, ChunkPlan>(StringComparer.Ordinal);
-            for (int fi = 0; fi < files.Count; fi++)
-                if (files[fi].Status == FileStatus.Needed)
-                    foreach (var c in files[fi].File.Chunks)
-                    {
-                        if (!chunks.TryGetValue(c.H, out var cp)) chunks[c.H] = cp = new ChunkPlan(c);
-                        cp.LastUse = fi;
-                    }
-
-            // In verify mode, drop cache entries the plan no longer needs
-            // and stale temp files.
-            if (scan)
-            {
-                foreach (var leftover in cache.All().ToList())
-                {
-                    if (!chunks.ContainsKey(leftover)) cache.Delete(leftover);
-                }
-
-                cache.SweepTemps();
-            }
-
-            // Candidate list by hash - installed + target files.
-            var local = LocalCandidates(target, installed, files, gameDir, scan);
-            var buf = scan ? new byte[FastCdc.MaxSize] : Array.Empty<byte>();
-
-            // Reader for checking chunks in local files.
-            using var localSnapshot = new LocalFiles();
-
-            foreach (var (h, cp) in chunks)
-            {
-                ct.ThrowIfCancellationRequested();
-                var c = cp.Chunk;
-                if (cache.Has(h, c.S))
-                {
-                    if (!scan) { cp.Source = ChunkSource.Cache; continue; }
-                    if (meter != null) meter.Total += c.S;
-                    Scanned(c.S);
-                    if (cache.TryRead(h, buf.AsSpan(0, (int)c.S))) { cp.Source = ChunkSource.Cache; continue; }
-                }
-                if (!local.TryGetValue(h, out var cands)) continue;
-                foreach (var (p, off) in cands)
-                {
-                    if (!scan)
-                    {
-                        cp.Source = ChunkSource.Local; cp.LocalPath = p; cp.LocalOffset = off; break;
-                    }
-                    if (meter != null) meter.Total += c.S;
-                    Scanned(c.S);
-                    if (localSnapshot.TryReadChunk(p, off, h, buf.AsSpan(0, (int)c.S)))
-                    {
-                        cp.Source = ChunkSource.Local; cp.LocalPath = p; cp.LocalOffset = off; break;
-                    }
-                }
-            }
-
-            // Installed files that the target no longer contains.
-            var keep = new HashSet<string>(target.Files.Select(f => f.Path),
-                OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
-            var deletes = installed == null ? new List<string>() :
-                installed.Manifest.Files.Select(f => f.Path).Where(p => !keep.Contains(p)).ToList();
-
-            var pl = new UpdatePlan
-            {
-                Target = target, Installed = installed, GameDir = gameDir,
-                Files = files, Chunks = chunks, Deletes = deletes,
-                ScannedBytes = scanned
-            };
-            ComputeSpace(pl);
-            return pl;
+            meter?.FileDone();
         }
 
-        return Plan();
+        var chunks = new Dictionary<string, ChunkPlan>(StringComparer.Ordinal);
+        for (int fi = 0; fi < files.Count; fi++)
+            if (files[fi].Status == FileStatus.Needed)
+                foreach (var c in files[fi].File.Chunks)
+                {
+                    if (!chunks.TryGetValue(c.H, out var cp)) chunks[c.H] = cp = new ChunkPlan(c);
+                    cp.LastUse = fi;
+                }
+
+        // In verify mode, drop cache entries the plan no longer needs
+        // and stale temp files.
+        if (scan)
+        {
+            foreach (var leftover in cache.All().ToList())
+            {
+                if (!chunks.ContainsKey(leftover)) cache.Delete(leftover);
+            }
+
+            cache.SweepTemps();
+        }
+
+        // Candidate list by hash - installed + target files.
+        var local = LocalCandidates(target, installed, files, gameDir, scan);
+        var buf = scan ? new byte[FastCdc.MaxSize] : Array.Empty<byte>();
+
+        // Reader for checking chunks in local files.
+        using var localSnapshot = new LocalFiles();
+
+        foreach (var (h, cp) in chunks)
+        {
+            ct.ThrowIfCancellationRequested();
+            var c = cp.Chunk;
+            if (cache.Has(h, c.S))
+            {
+                if (!scan) { cp.Source = ChunkSource.Cache; continue; }
+                if (meter != null) meter.Total += c.S;
+                Scanned(c.S);
+                if (cache.TryRead(h, buf.AsSpan(0, c.S))) { cp.Source = ChunkSource.Cache; continue; }
+            }
+            if (!local.TryGetValue(h, out var cands)) continue;
+            foreach (var (p, off) in cands)
+            {
+                if (!scan)
+                {
+                    cp.Source = ChunkSource.Local; cp.LocalPath = p; cp.LocalOffset = off; break;
+                }
+                if (meter != null) meter.Total += c.S;
+                Scanned(c.S);
+                if (localSnapshot.TryReadChunk(p, off, h, buf.AsSpan(0, c.S)))
+                {
+                    cp.Source = ChunkSource.Local; cp.LocalPath = p; cp.LocalOffset = off; break;
+                }
+            }
+        }
+
+        // Installed files that the target no longer contains.
+        var keep = new HashSet<string>(target.Files.Select(f => f.Path),
+            OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+        var deletes = installed == null ? new List<string>() :
+            installed.Manifest.Files.Select(f => f.Path).Where(p => !keep.Contains(p)).ToList();
+
+        var pl = new UpdatePlan
+        {
+            Target = target, Installed = installed, GameDir = gameDir,
+            Files = files, Chunks = chunks, Deletes = deletes,
+            ScannedBytes = scanned
+        };
+        ComputeSpace(pl);
+        return pl;
     }
 
     /// <summary>Whether <see cref="Build"/> will hash the game file; used for

@@ -292,7 +292,7 @@ public sealed class DemoEngine : ILauncherEngine
 public static class DemoNotes
 {
     private static DateTimeOffset At(string iso) =>
-        DateTimeOffset.Parse(iso, System.Globalization.CultureInfo.InvariantCulture);
+        DateTimeOffset.Parse(iso, CultureInfo.InvariantCulture);
 
     public static readonly IReadOnlyList<ReleaseNote> Releases = new[]
     {

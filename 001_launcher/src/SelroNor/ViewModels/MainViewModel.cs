@@ -1141,7 +1141,7 @@ public sealed class MainViewModel : Observable
             int ms = _server.PingMs ?? 0;
             PingText = _server.PingMs is { } pms ? $"{pms} ms" : "";
             PingBars = ms <= 0 ? 3 : ms < 60 ? 4 : ms < 110 ? 3 : ms < 180 ? 2 : 1;
-            ServerTip = ServerWhat + (_server.PingMs is { } t1 ? $" {t1} ms is your round trip." : "");
+            ServerTip = ServerWhat + (_server.PingMs is { } roundTrip ? $" {roundTrip} ms is your round trip." : "");
             ServerLine = "Online play is open";
             return;
         }

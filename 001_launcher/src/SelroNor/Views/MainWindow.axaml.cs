@@ -51,7 +51,7 @@ public partial class MainWindow : Window, IUiHost
         NotesView.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<NoteRow>((_, _) => BuildNoteTemplate());
 
         // Prompts rest over whichever page is up.
-        Dialogs.Behind = () => _settingsShown ? _settings : (Control)MainPage;
+        Dialogs.Behind = () => _settingsShown ? _settings : MainPage;
 
         _confirm = new ConfirmUninstallView { DataContext = vm };
         _confirm.Answered += OnUninstallAnswer;
@@ -105,9 +105,9 @@ public partial class MainWindow : Window, IUiHost
             WindowDecorations = WindowDecorations.BorderOnly;
             ExtendClientAreaToDecorationsHint = true;
             ExtendClientAreaTitleBarHeightHint = 40;
-            Chrome.WindowDecorationProperties.SetElementRole(DragStrip, Avalonia.Input.WindowDecorationsElementRole.TitleBar);
-            Chrome.WindowDecorationProperties.SetElementRole(MinButton, Avalonia.Input.WindowDecorationsElementRole.MinimizeButton);
-            Chrome.WindowDecorationProperties.SetElementRole(CloseButton, Avalonia.Input.WindowDecorationsElementRole.CloseButton);
+            Chrome.WindowDecorationProperties.SetElementRole(DragStrip, WindowDecorationsElementRole.TitleBar);
+            Chrome.WindowDecorationProperties.SetElementRole(MinButton, WindowDecorationsElementRole.MinimizeButton);
+            Chrome.WindowDecorationProperties.SetElementRole(CloseButton, WindowDecorationsElementRole.CloseButton);
         }
         else
         {
