@@ -1,9 +1,9 @@
 namespace Valvalix.Patch;
 
-/// <summary>Фазы обновления на едином прогрессе.</summary>
+/// <summary>The phases of an update, on one progress bar.</summary>
 public enum UpdatePhase { Preparing, Scanning, Downloading, Verifying, Applying, Done }
 
-/// <summary>Контракт взаимодействия ОС с ядром.</summary>
+/// <summary>The contract between the shell and the engine.</summary>
 public interface ILauncherEngine
 {
 	Platform Platform { get; }
@@ -14,9 +14,9 @@ public interface ILauncherEngine
 	void SaveSettings();
 
 	Task<CheckResult> CheckAsync(CancellationToken ct = default);
-	/// <summary>Уточнение нехватки места свежим замером диска.</summary>
+	/// <summary>Settles a shortage of disk space with a fresh measure of the drive.</summary>
 	Task<CheckResult> RecheckSpaceAsync(CancellationToken ct = default);
-	/// <summary>Обновляет игру; repair — по хешам.</summary>
+	/// <summary>Updates the game; repair checks every file by its hash.</summary>
 	Task UpdateAsync(bool repair, IProgress<UpdateProgress> progress, CancellationToken ct = default);
 	Task<bool> UpdateLauncherAndRestartAsync(IProgress<UpdateProgress> progress, CancellationToken ct = default);
 
@@ -24,14 +24,14 @@ public interface ILauncherEngine
 	bool IsGameRunning { get; }
 
 	Task<ServerStatus> PingServerAsync(ServerEndpoint server, CancellationToken ct = default);
-	/// <summary>Перенос игровой папки целиком; стопор при недохвате места на целевом диске.</summary>
+	/// <summary>Moves the whole game folder; stops when the target drive is short of space.</summary>
 	Task MoveGameAsync(string newDir, IProgress<UpdateProgress> progress, CancellationToken ct = default);
 	void OpenFolder(string which);
 	Task UninstallAsync(CancellationToken ct = default);
 
 	Task<IReadOnlyList<OtherGame>> OtherGamesAsync(CancellationToken ct = default);
 	Task SwitchToAsync(OtherGame game, IProgress<UpdateProgress> progress, CancellationToken ct = default);
-	void Log(string message, Exception ex = null);
+	void Log(string message, Exception? ex = null);
 }
 
 public interface IGameProcess
@@ -43,6 +43,6 @@ public interface IGameProcess
 public interface IDiskSpace
 {
 	long FreeBytes(string path);
-	/// <summary>Корень тома: C:\ или /.</summary>
+	/// <summary>The volume's root: C:\ or /.</summary>
 	string VolumeRoot(string path);
 }

@@ -1,6 +1,6 @@
 namespace Valvalix.Patch;
 
-/// <summary>Порядок версии X.Y.Z; числа сравниваются числом.</summary>
+/// <summary>Orders X.Y.Z versions; numeric parts compare as numbers.</summary>
 public sealed class VersionComparer : IComparer<string>
 {
 	public static readonly VersionComparer Instance = new();
