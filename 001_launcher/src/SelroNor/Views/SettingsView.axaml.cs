@@ -66,7 +66,7 @@ public partial class SettingsView : UserControl
 
         PaneTitle.Text = row.Title?.ToUpperInvariant();
         PaneAbout.Text = row.About;
-        var labels = row.ValueLines.Select(v => new ViewModels.PaneValue(v.Item1, v.Item2)).ToList();
+        var labels = row.ValueLines.Select(v => new ViewModels.PaneValue(v.Label, v.Text)).ToList();
         PaneValues.ItemsSource = labels;
         PaneValues.IsVisible = labels.Count > 0;
         PaneDefaultValue.Text = row.DefaultValue;
