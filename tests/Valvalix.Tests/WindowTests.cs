@@ -76,6 +76,15 @@ public sealed class WindowTests
         await s.Until(() => s.Vm.View == LauncherView.Downloading && s.Vm.Fraction > held);
     }
 
+    [Fact]
+    public void TheSweepHasLeftTheTrackWhenItsCycleEnds()
+    {
+        // Late in a cycle the box has run past the track's end, so starting again shows no jump.
+        SpinWait.SpinUntil(() => SelroNor.Anim.AnimClock.Now / 1.6 % 1 is > 0.9 and < 0.97);
+        var (x0, x1) = ClaimProgress.Sweep(100);
+        Assert.True(x1 - x0 <= 0.5, $"{x0}..{x1} still shows");
+    }
+
     [AvaloniaFact]
     public async Task TheLiveDemoUpdatesPlaysAndChecksAgainWhenTheGameCloses()
     {
@@ -214,6 +223,27 @@ public sealed class WindowTests
         Assert.Equal(Path.Combine(picked, "valvalix"), s.Vm.GameDir);
     }
 
+    [AvaloniaFact]
+    public async Task AFolderPickedBeforeAnInstallThatCantHoldTheGameSaysWhy()
+    {
+        using var rig = new Rig();
+        rig.Publish("1.0.0", rig.Folder("v1"));
+        using var engine = rig.Engine();
+        var s = new Shown(new MainWindow(new MainViewModel(engine)));
+        _ = s.Vm.StartAsync();
+        await s.Until(() => s.Vm.View == LauncherView.NotInstalled);
+        var picked = Path.Combine(rig.Root, "picked");
+        Directory.CreateDirectory(Path.Combine(picked, "valvalix"));
+        File.WriteAllText(Path.Combine(picked, "valvalix", "notes.txt"), "someone else's");
+        s.Vm.Attach(new PickingHost(s.Window, picked));
+
+        s.Vm.MoveCommand.Execute(null);
+
+        await s.Until(() => s.Vm.View == LauncherView.Error);
+        Assert.Contains("isn't a Valvalix folder", s.Vm.StatusText);
+        Assert.Equal(rig.GameDir, s.Vm.GameDir);
+    }
+
     sealed class PickingHost(MainWindow window, string folder) : IUiHost
     {
         public void ShowSettings() => window.ShowSettings();
@@ -252,6 +282,7 @@ public sealed class WindowTests
         s.Click((await Ask()).FindControl<Button>("RemoveButton")!);
 
         await s.Until(() => s.Closed);
+        Assert.Equal(GameState.NotInstalled, (await s.Vm.Engine.CheckAsync(TestContext.Current.CancellationToken)).State);
     }
 
     [AvaloniaFact]

@@ -237,7 +237,11 @@ public sealed class DemoEngine : ILauncherEngine
     }
 
     public void OpenFolder(string which) { }
-    public async Task UninstallAsync(CancellationToken ct = default) => await Task.Delay(_frozen ? 0 : 1200, ct);
+    public async Task UninstallAsync(CancellationToken ct = default)
+    {
+        await Task.Delay(_frozen ? 0 : 1200, ct);
+        _installed = null;
+    }
 
     public Task<IReadOnlyList<OtherGame>> OtherGamesAsync(CancellationToken ct = default)
     {

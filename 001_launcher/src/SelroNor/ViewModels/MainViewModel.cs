@@ -1017,7 +1017,13 @@ public sealed class MainViewModel : Observable
         if (_check?.InstalledVersion == null)
         {
             try { await _engine.MoveGameAsync(dir, new Progress<UpdateProgress>(_ => { }), CancellationToken.None); }
-            catch (Exception ex) { _engine.Log("choosing the game folder failed", ex); }
+            catch (Exception ex)
+            {
+                _engine.Log("choosing the game folder failed", ex);
+                Retry(() => CheckAsync(), "Check for updates", "Asks the " + Brand.Current.Name + " servers again.");
+                Fail(ex is UpdateException ? ex.Message : "The game folder couldn't be set. Nothing was changed.");
+                return;
+            }
             Raise(nameof(GameDir));
             Raise(nameof(GameDirShort));
             await CheckAsync();
