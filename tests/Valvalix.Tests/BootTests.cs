@@ -63,5 +63,14 @@ public sealed class BootTests
         Assert.Contains("Icon=" + Path.Combine(rig.Layout.LauncherDir, "icon.png"), entry);
         Assert.Equal(Icon.IconPng, File.ReadAllBytes(Path.Combine(rig.Layout.LauncherDir, "icon.png")));
         Assert.Equal((rig.Layout.LauncherExe, "--uninstall"), (started.Single().FileName, started.Single().ArgumentList.Single()));
+
+        // The installed copy can't be started: this one runs on, and is still the one launcher.
+        var unstarted = LauncherBoot.Handle([], Icon, rig.Layout, desktop, downloaded, true, _ => throw new System.ComponentModel.Win32Exception());
+        try
+        {
+            Assert.Equal(BootAction.Continue, unstarted.Action);
+            Assert.Equal(BootAction.Exit, LauncherBoot.Handle([], Icon, rig.Layout, desktop, null, false, _ => null).Action);
+        }
+        finally { LauncherBoot.ReleaseInstance(); }
     }
 }

@@ -72,7 +72,8 @@ public static class LauncherBoot
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
             {
-                // This copy still works from where it is.
+                // This copy still works from where it is, and is the launcher again if it had let go.
+                instanceLock ??= new FileStream(Path.Combine(layout.StateDir, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 log.Error($"installing the launcher to {layout.LauncherExe} failed; running from {processPath}", e);
             }
         }
