@@ -45,7 +45,7 @@ public static class LauncherBoot
 
         Directory.CreateDirectory(layout.StateDir);
         var pipe = PipeName(layout);
-        try { instanceLock = new FileStream(Path.Combine(layout.StateDir, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+        try { instanceLock = TakeLock(layout); }
         catch (IOException)
         {
             log.Info("another launcher is running: asking it to come to the front");
@@ -73,7 +73,7 @@ public static class LauncherBoot
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
             {
                 // This copy still works from where it is, and is the launcher again if it had let go.
-                instanceLock ??= new FileStream(Path.Combine(layout.StateDir, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                instanceLock ??= TakeLock(layout);
                 log.Error($"installing the launcher to {layout.LauncherExe} failed; running from {processPath}", e);
             }
         }
@@ -103,6 +103,10 @@ public static class LauncherBoot
         DesktopIntegration.Install(layout, desktop, options.IconPng, log);
         log.Info($"installed the launcher from {processPath} to {layout.LauncherExe}");
     }
+
+    // Held for as long as this is the brand's one launcher.
+    static FileStream TakeLock(InstallLayout layout) =>
+        new(Path.Combine(layout.StateDir, "launcher.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
 
     static string PipeName(InstallLayout layout) =>
         "valvalix-" + Hex.Sha256(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(layout.Root)))[..16];
